@@ -253,7 +253,7 @@ internal static partial class NetworkServiceSetup {
 					entry.ExtractToFile(destination);
 				}
 			validate(staging);
-			File.Move(Path.Combine(staging, "KuaiLianLian05.exe"),
+			File.Move(Path.Combine(staging, "ValsaNo05.exe"),
 				Path.Combine(staging, "KLL05Network.exe"));
 			File.WriteAllText(Path.Combine(staging, "network-service.marker"), Sid);
 			// Set before Stop so rollback still restarts and reconfigures the old service if Stop
