@@ -220,9 +220,9 @@ internal static partial class NetworkServiceSetup {
 		// An existing data folder is reused only when SYSTEM or Administrators own it; its
 		// contents are left as they are.
 		if (Directory.Exists(data)) {
-			var ownerSid = Directory.GetAccessControl(data).GetOwner(typeof(SecurityIdentifier)).Value;
+			var dataOwner = Directory.GetAccessControl(data).GetOwner(typeof(SecurityIdentifier)).Value;
 			// 目录名已包含账户 SID；只重新加固，拒绝管理员以下来源。
-			if (ownerSid != "S-1-5-18" && ownerSid != new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null).Value)
+			if (dataOwner != "S-1-5-18" && dataOwner != new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null).Value)
 				throw new Exception("网络服务数据目录不可信，未更改其内容");
 		}
 		Protect(data, false);
