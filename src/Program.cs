@@ -1,5 +1,7 @@
 using Microsoft.Win32;
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -10,6 +12,7 @@ using System.Runtime.InteropServices.ComTypes;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.ServiceProcess;
+using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -71,7 +74,7 @@ static class Setup
   // The elevated child reports success only through exit code 0. Native error 1223 means the user
   // declined the elevation prompt.
   try{using(var p=Process.Start(start)){ if(p==null)throw new IOException("Windows 未启动网络服务安装程序。"); p.WaitForExit(); if(p.ExitCode!=0)throw new IOException("网络服务操作失败，请检查管理员权限后重试。"); }}
-  catch(System.ComponentModel.Win32Exception ex){if(ex.NativeErrorCode==1223)throw new IOException("已取消网络服务的管理员授权。",ex);throw;}
+  catch(Win32Exception ex){if(ex.NativeErrorCode==1223)throw new IOException("已取消网络服务的管理员授权。",ex);throw;}
  }
  static void StopApp(){
   string exe=Path.Combine(target,"ValsaNo05.exe");
@@ -137,7 +140,7 @@ static class Setup
    // If no key existed before, restoring means deleting whatever Register() created. The false
    // argument makes this a no-op when it is still absent.
    if(key==null)return delegate{Registry.CurrentUser.DeleteSubKeyTree(RegistrationPath,false);};
-   var values=new System.Collections.Generic.Dictionary<string,Tuple<object,RegistryValueKind>>(StringComparer.OrdinalIgnoreCase);
+   var values=new Dictionary<string,Tuple<object,RegistryValueKind>>(StringComparer.OrdinalIgnoreCase);
    // DoNotExpandEnvironmentNames keeps REG_EXPAND_SZ text unexpanded, so writing it back with the
    // same kind leaves the value unchanged.
    foreach(var name in key.GetValueNames())values[name]=Tuple.Create(key.GetValue(name,null,RegistryValueOptions.DoNotExpandEnvironmentNames),key.GetValueKind(name));
@@ -151,7 +154,7 @@ static class Setup
    };
   }
  }
- static void PreserveFile(string path,System.Collections.Generic.Stack<Action> rollback,System.Collections.Generic.List<string> backups){
+ static void PreserveFile(string path,Stack<Action> rollback,List<string> backups){
   // Directories and links are refused, so rollback never deletes or moves something other than a
   // plain file.
   if(Directory.Exists(path)||File.Exists(path)&&IsLink(path))throw new IOException("安装元数据路径不能指向目录或链接。");
@@ -178,7 +181,7 @@ static class Setup
  }
  static void ValidatePayload(string dir){
   string manifestText=File.ReadAllText(Path.Combine(dir,"manifest.json"));
-  var js=new JavaScriptSerializer();var manifest=js.Deserialize<System.Collections.Generic.Dictionary<string,string>>(manifestText);
+  var js=new JavaScriptSerializer();var manifest=js.Deserialize<Dictionary<string,string>>(manifestText);
   if(!manifest.ContainsKey("ValsaNo05.exe") || !manifest.ContainsKey("Uninstall.exe"))throw new Exception("安装清单不完整");
   // The prefix includes the separator, so a sibling folder whose name merely starts with dir's
   // name does not pass. An entry that resolves to dir itself fails too.
@@ -188,8 +191,8 @@ static class Setup
    using(var f=File.OpenRead(path))using(var sha=SHA256.Create()){string hash=BitConverter.ToString(sha.ComputeHash(f)).Replace("-","").ToLowerInvariant();if(hash!=item.Value)throw new Exception("安装文件校验失败，请重新下载安装包。");}}
  }
  static void RemoveInstalledFiles(string dir){
-  var js=new JavaScriptSerializer();var manifest=js.Deserialize<System.Collections.Generic.Dictionary<string,string>>(File.ReadAllText(Path.Combine(dir,"manifest.json")));
-  var names=new System.Collections.Generic.List<string>(manifest.Keys);names.Add("manifest.json");names.Add("app.marker");
+  var js=new JavaScriptSerializer();var manifest=js.Deserialize<Dictionary<string,string>>(File.ReadAllText(Path.Combine(dir,"manifest.json")));
+  var names=new List<string>(manifest.Keys);names.Add("manifest.json");names.Add("app.marker");
   // Each parent between the file and dir is checked for reparse points, so a junction inside the
   // install can't redirect deletes elsewhere. manifest.json and app.marker are removed last, so
   // this method cannot be run twice on the same folder.
@@ -213,7 +216,7 @@ static class Setup
   CheckPath(target);ValidateExisting();StopApp();
   string staging=target+".staging-"+Guid.NewGuid().ToString("N");
   string backup=target+".backup-"+Guid.NewGuid().ToString("N");
-  bool installed=false;var rollback=new System.Collections.Generic.Stack<Action>();var preserved=new System.Collections.Generic.List<string>();
+  bool installed=false;var rollback=new Stack<Action>();var preserved=new List<string>();
   Console.WriteLine("install: create staging directory");
   Directory.CreateDirectory(staging);
   try{
@@ -258,7 +261,7 @@ static class Setup
    }
   }
   catch(Exception ex){
-   var cleanupErrors=new System.Collections.Generic.List<Exception>();
+   var cleanupErrors=new List<Exception>();
    // Every rollback step is attempted even if an earlier one throws. Failures are collected so
    // that one failed step doesn't leave later state unrestored.
    while(rollback.Count>0)try{rollback.Pop()();}catch(Exception cleanupError){cleanupErrors.Add(cleanupError);}
@@ -274,7 +277,7 @@ static class Setup
   // The preserved originals are only deleted once nothing can roll back to them any more.
   foreach(string path in preserved)try{DeleteFile(path);}catch{}
  }
- static void SaveDeliveryPackage(System.Collections.Generic.Stack<Action> rollback,System.Collections.Generic.List<string> backups){
+ static void SaveDeliveryPackage(Stack<Action> rollback,List<string> backups){
   string root=Path.Combine(Local,Product,"updates");
   for(string dir=root;!string.IsNullOrEmpty(dir);dir=Path.GetDirectoryName(dir)) if(Directory.Exists(dir)&&IsLink(dir))throw new Exception("独立更新目录不能包含链接");
   Directory.CreateDirectory(root);string fileName="LANBETOR-0.5.26-Standalone.exe";string path=Path.Combine(root,fileName);
@@ -284,10 +287,10 @@ static class Setup
   string packageHash=FileDigest(Exe);
   // When the installer is already running from the update location, it is not copied onto itself.
   if(!string.Equals(Exe,path,StringComparison.OrdinalIgnoreCase)){PreserveFile(path,rollback,backups);File.Copy(Exe,path);}
-  var metadata=new System.Collections.Generic.Dictionary<string,object>{{"product",Product},{"channel","standalone-05"},{"version","0.5.26"},{"filename",fileName},{"bytes",new FileInfo(path).Length},{"sha256",packageHash}};
+  var metadata=new Dictionary<string,object>{{"product",Product},{"channel","standalone-05"},{"version","0.5.26"},{"filename",fileName},{"bytes",new FileInfo(path).Length},{"sha256",packageHash}};
   string metadataPath=Path.Combine(root,"standalone-release.json");
   PreserveFile(metadataPath,rollback,backups);
-  File.WriteAllText(metadataPath,new JavaScriptSerializer().Serialize(metadata),new System.Text.UTF8Encoding(false));
+  File.WriteAllText(metadataPath,new JavaScriptSerializer().Serialize(metadata),new UTF8Encoding(false));
  }
  static void DeleteOwnedTree(string dir,string root){
   // The tree must lie under root, which is compared case-sensitively for equality and
@@ -311,7 +314,7 @@ static class Setup
    }
   }
   if(!test)ServiceTask(true);
-  var owned=new System.Collections.Generic.List<string>();
+  var owned=new List<string>();
   // Only shortcuts whose target is this install's exe are collected for deletion.
   foreach(bool desktop in new[]{false,true}){string shortcut=ShortcutPath(desktop);if(ShortcutTargetsApp(shortcut))owned.Add(shortcut);string former=FormerShortcutPath(desktop);if(ShortcutTargetsApp(former))owned.Add(former);}
   if(Directory.Exists(target))RemoveInstalledFiles(target);
@@ -330,7 +333,7 @@ static class Setup
  }
  static string ProxySnapshot(){
   using(RegistryKey key=Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
-  {var values=new System.Collections.Generic.Dictionary<string,object>();foreach(string name in new[]{"ProxyEnable","ProxyServer","ProxyOverride","AutoConfigURL","AutoDetect"})values[name]=key==null?null:key.GetValue(name);return new JavaScriptSerializer().Serialize(values);}
+  {var values=new Dictionary<string,object>();foreach(string name in new[]{"ProxyEnable","ProxyServer","ProxyOverride","AutoConfigURL","AutoDetect"})values[name]=key==null?null:key.GetValue(name);return new JavaScriptSerializer().Serialize(values);}
  }
  static int VerifyRelease(){
   try{
@@ -374,8 +377,8 @@ static class Setup
    Uninstall();
    // The whole cycle must leave the user's proxy values exactly as they were before it started.
    if(proxyBefore!=ProxySnapshot())throw new Exception("安装验收改变了系统代理");
-   var log=new System.Collections.Generic.Dictionary<string,object>{{"installer_sha256",FileDigest(Exe)},{"install",true},{"upgrade",true},{"uninstall",true},{"reinstall",true},{"app_rollback",true},{"packaged_runtime",true},{"user_proxy_unchanged",true},{"existing_vpn_stopped",false},{"service_rollback",true}};
-   File.WriteAllText(Path.Combine(Local,Product,"network-service-lifecycle.json"),new JavaScriptSerializer().Serialize(log),new System.Text.UTF8Encoding(false));
+   var log=new Dictionary<string,object>{{"installer_sha256",FileDigest(Exe)},{"install",true},{"upgrade",true},{"uninstall",true},{"reinstall",true},{"app_rollback",true},{"packaged_runtime",true},{"user_proxy_unchanged",true},{"existing_vpn_stopped",false},{"service_rollback",true}};
+   File.WriteAllText(Path.Combine(Local,Product,"network-service-lifecycle.json"),new JavaScriptSerializer().Serialize(log),new UTF8Encoding(false));
    return 0;
   }catch(Exception ex){ReportError(ex);Directory.CreateDirectory(Path.Combine(Local,Product));File.WriteAllText(Path.Combine(Local,Product,"lifecycle-error.log"),ex.ToString());return 1;}
  }
