@@ -120,7 +120,7 @@ static class Setup
   Marshal.FinalReleaseComObject(shell);
  }
  static void Register(){
-  using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + regName)){
+  using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RegistrationPath)){
    k.SetValue("DisplayName", shortcutName);
    k.SetValue("DisplayVersion", "0.5.26");
    k.SetValue("Publisher", DisplayName);
@@ -319,7 +319,7 @@ static class Setup
   foreach(bool desktop in new[]{false,true}){string shortcut=ShortcutPath(desktop);if(ShortcutTargetsApp(shortcut))owned.Add(shortcut);string former=FormerShortcutPath(desktop);if(ShortcutTargetsApp(former))owned.Add(former);}
   if(Directory.Exists(target))RemoveInstalledFiles(target);
   foreach(string shortcut in owned)DeleteFile(shortcut);
-  Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + regName, false);
+  Registry.CurrentUser.DeleteSubKeyTree(RegistrationPath, false);
   // This removes the app's startup entry if one exists. Missing keys or values are ignored.
   if(!test)using(RegistryKey run=Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run",true))if(run!=null)run.DeleteValue(Product,false);
  }
@@ -370,8 +370,8 @@ static class Setup
    }
    finally{if(File.Exists(marker))DeleteFile(marker);}
    Uninstall();
-   using(RegistryKey part=Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\"+regName))
-    if(part!=null||Directory.Exists(target)||File.Exists(ShortcutPath(true))||File.Exists(ShortcutPath(false))||File.Exists(formerShortcut))throw new Exception("卸载检查未通过");
+   using(RegistryKey registration=Registry.CurrentUser.OpenSubKey(RegistrationPath))
+    if(registration!=null||Directory.Exists(target)||File.Exists(ShortcutPath(true))||File.Exists(ShortcutPath(false))||File.Exists(formerShortcut))throw new Exception("卸载检查未通过");
    Install();
    if(!File.Exists(exe)||FileDigest(exe)!=exeHash)throw new IOException("重装检查未通过");
    Uninstall();
