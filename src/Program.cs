@@ -102,14 +102,12 @@ static class Setup
  }
  static bool ShortcutTargetsApp(string path){
   if(!File.Exists(path) || IsLink(path))return false;
-  Type shellType=Type.GetTypeFromProgID("WScript.Shell");
-  dynamic shell=Activator.CreateInstance(shellType), link=null;
+  dynamic shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")), link=null;
   try{link=shell.CreateShortcut(path);return string.Equals((string)link.TargetPath,Path.Combine(target,"ValsaNo05.exe"),StringComparison.OrdinalIgnoreCase);}
   finally{if(link!=null)Marshal.FinalReleaseComObject(link);Marshal.FinalReleaseComObject(shell);}
  }
  static void Shortcut(string path){
-  Type shellType = Type.GetTypeFromProgID("WScript.Shell");
-  dynamic shell = Activator.CreateInstance(shellType);
+  dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
   dynamic link = shell.CreateShortcut(path);
   link.TargetPath = Path.Combine(target, "ValsaNo05.exe");
   link.WorkingDirectory = target;
@@ -180,8 +178,7 @@ static class Setup
   if(Directory.Exists(target) && (!File.Exists(Path.Combine(target,"app.marker")) || File.ReadAllText(Path.Combine(target,"app.marker"))!=Marker))throw new Exception("安装位置已有其他文件，请勿覆盖。");
  }
  static void ValidatePayload(string dir){
-  string manifestText=File.ReadAllText(Path.Combine(dir,"manifest.json"));
-  var js=new JavaScriptSerializer();var manifest=js.Deserialize<Dictionary<string,string>>(manifestText);
+  var manifest=new JavaScriptSerializer().Deserialize<Dictionary<string,string>>(File.ReadAllText(Path.Combine(dir,"manifest.json")));
   if(!manifest.ContainsKey("ValsaNo05.exe") || !manifest.ContainsKey("Uninstall.exe"))throw new Exception("安装清单不完整");
   // The prefix includes the separator, so a sibling folder whose name merely starts with dir's
   // name does not pass. An entry that resolves to dir itself fails too.
@@ -191,7 +188,7 @@ static class Setup
    using(var f=File.OpenRead(path))using(var sha=SHA256.Create()){string hash=BitConverter.ToString(sha.ComputeHash(f)).Replace("-","").ToLowerInvariant();if(hash!=item.Value)throw new Exception("安装文件校验失败，请重新下载安装包。");}}
  }
  static void RemoveInstalledFiles(string dir){
-  var js=new JavaScriptSerializer();var manifest=js.Deserialize<Dictionary<string,string>>(File.ReadAllText(Path.Combine(dir,"manifest.json")));
+  var manifest=new JavaScriptSerializer().Deserialize<Dictionary<string,string>>(File.ReadAllText(Path.Combine(dir,"manifest.json")));
   var names=new List<string>(manifest.Keys);names.Add("manifest.json");names.Add("app.marker");
   // Each parent between the file and dir is checked for reparse points, so a junction inside the
   // install can't redirect deletes elsewhere. manifest.json and app.marker are removed last, so
@@ -304,7 +301,7 @@ static class Setup
   CheckPath(target);ValidateExisting();StopApp();
   string exe=Path.Combine(target,"ValsaNo05.exe");
   // Test mode and a missing exe both skip the app's own cleanup step.
-  if(test||!File.Exists(exe)){}else{
+  if(!test&&File.Exists(exe)){
    var cleanup=new ProcessStartInfo(exe,"--cleanup"){UseShellExecute=false,CreateNoWindow=true};
    using(var process=Process.Start(cleanup)){
     process.WaitForExit(10000);
@@ -327,8 +324,7 @@ static class Setup
  {
   try
   {if(serviceOnly||serviceRemove){if(!IsAdministrator())throw new UnauthorizedAccessException("需要管理员授权安装或卸载网络服务。");if(serviceRemove)NetworkServiceSetup.Uninstall();else NetworkServiceSetup.Install(ValidatePayload);}else if(uninstall)Uninstall();else Install();return 0;}
-  catch
-  (Exception ex)
+  catch(Exception ex)
   {ReportError(ex);try{string dir=Path.Combine(Local,Product);Directory.CreateDirectory(dir);File.WriteAllText(Path.Combine(dir,test?"setup-test-error.log":"setup-error.log"),ex.ToString());}catch{}if(!silent)MessageBox.Show(ex.Message,DisplayName,MessageBoxButtons.OK,MessageBoxIcon.Error);return 1;}
  }
  static string ProxySnapshot(){
