@@ -120,7 +120,7 @@ static class Setup
  static void Register(){
   using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RegistrationPath)){
    k.SetValue("DisplayName", shortcutName);
-   k.SetValue("DisplayVersion", "0.5.26");
+   k.SetValue("DisplayVersion", ProductInfo.Version);
    k.SetValue("Publisher", DisplayName);
    k.SetValue("InstallLocation", target);
    k.SetValue("DisplayIcon", Path.Combine(target, "ValsaNo05.exe"));
@@ -277,14 +277,14 @@ static class Setup
  static void SaveDeliveryPackage(Stack<Action> rollback,List<string> backups){
   string root=Path.Combine(Local,Product,"updates");
   for(string dir=root;!string.IsNullOrEmpty(dir);dir=Path.GetDirectoryName(dir)) if(Directory.Exists(dir)&&IsLink(dir))throw new Exception("独立更新目录不能包含链接");
-  Directory.CreateDirectory(root);string fileName="LANBETOR-0.5.26-Standalone.exe";string path=Path.Combine(root,fileName);
+  Directory.CreateDirectory(root);string fileName="LANBETOR-"+ProductInfo.Version+"-"+ProductInfo.InstallerVariant+".exe";string path=Path.Combine(root,fileName);
   if(File.Exists(path)&&IsLink(path))throw new Exception("独立安装包路径不能包含链接");
   // The hash is taken from the running installer before copying, so the metadata describes the
   // source bytes.
   string packageHash=FileDigest(Exe);
   // When the installer is already running from the update location, it is not copied onto itself.
   if(!string.Equals(Exe,path,StringComparison.OrdinalIgnoreCase)){PreserveFile(path,rollback,backups);File.Copy(Exe,path);}
-  var metadata=new Dictionary<string,object>{{"product",Product},{"channel","standalone-05"},{"version","0.5.26"},{"filename",fileName},{"bytes",new FileInfo(path).Length},{"sha256",packageHash}};
+  var metadata=new Dictionary<string,object>{{"product",Product},{"channel",ProductInfo.Channel},{"version",ProductInfo.Version},{"filename",fileName},{"bytes",new FileInfo(path).Length},{"sha256",packageHash}};
   string metadataPath=Path.Combine(root,"standalone-release.json");
   PreserveFile(metadataPath,rollback,backups);
   File.WriteAllText(metadataPath,new JavaScriptSerializer().Serialize(metadata),new UTF8Encoding(false));
